@@ -318,6 +318,12 @@ namespace VEIW32
             this.Open(files[0]);
         }
 
+        private void panel1_DragEnter(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+                e.Effect = DragDropEffects.Copy;
+        }
+
         #region Design
 
         private System.ComponentModel.IContainer components;
@@ -385,6 +391,7 @@ namespace VEIW32
             this.panel1.Size = new System.Drawing.Size(485, 324);
             this.panel1.TabIndex = 2;
             this.panel1.DragDrop += new System.Windows.Forms.DragEventHandler(this.panel1_DragDrop);
+            this.panel1.DragEnter += new System.Windows.Forms.DragEventHandler(this.panel1_DragEnter);
             this.panel1.Paint += new System.Windows.Forms.PaintEventHandler(this.panel1_Paint);
             this.panel1.MouseMove += new System.Windows.Forms.MouseEventHandler(this.panel1_MouseMove);
             // 
@@ -890,9 +897,6 @@ namespace VEIW32
             }
             else if (e.KeyCode == Keys.Space)
             {
-                // In image mode ResetRotation is left set, which has no effect while no render
-                // loop runs.
-                if(Is3D)
                 ResetRotation = false;
             }
             else if (e.KeyCode == Keys.T)
@@ -1089,9 +1093,9 @@ namespace VEIW32
                 string upper = s.ToUpper();
                 if (upper.Contains(".PNG") || upper.Contains(".BMP") || upper.Contains(".JPG") || upper.Contains(".JPEG") || upper.Contains(".TIF") || upper.Contains(".TIFF") || upper.Contains(".DIB") || upper.Contains(".3DS") || upper.Contains(".SMF") || upper.Contains(".B3D") || upper.Contains(".CSM") || upper.Contains(".DAE") || upper.Contains(".DMF") || upper.Contains(".X") || upper.Contains(".MDL") || upper.Contains(".IRRMESH") || upper.Contains(".LWO") || upper.Contains(".OBJ") || upper.Contains(".MS3D") || upper.Contains(".MY3D") || upper.Contains(".OCT") || upper.Contains(".MESH") || upper.Contains(".LMTS") || upper.Contains(".BSP") || upper.Contains(".MD2") || upper.Contains(".MD3") || upper.Contains(".PLY") || upper.Contains(".STL") || upper.Contains(".BSP") || upper.Contains(".TGA") || upper.Contains(".TARGA") || upper.Contains(".DDS"))
                 {
-                    // Paths are stored in upper case so they compare with FileTitleBar, which Open
-                    // and NewPBoxContent also build from the upper-cased name.
-                    OkayFiles.Add(upper);
+                    // Paths are kept as given, since they must name the file; the comparison with
+                    // FileTitleBar below upper-cases them.
+                    OkayFiles.Add(s);
                 }
             }
             string[] Files0 = OkayFiles.ToArray();
@@ -1171,7 +1175,7 @@ namespace VEIW32
                     // DDS files are not loaded into the PictureBox. A placeholder image is set so
                     // the size code below still has an image, and the file itself becomes a
                     // texture on the 3D panel via FPath.
-                    PBox.Image = Image.FromFile(Path.GetDirectoryName(Application.ExecutablePath) + "\\NOIMG.PNG");
+                    PBox.Image = Image.FromFile(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "NOIMG.PNG"));
                     Equirectangular = true;
                     DDSFile = true;
                     try
