@@ -1085,7 +1085,7 @@ namespace VEIW32
         /// </summary>
         private void GoToFile(int Index)
         {
-            string[] Files = Directory.GetFiles(Path.GetDirectoryName(this.FPath));
+            string[] Files = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(this.FPath)));
 
             List<string> OkayFiles = new List<string>();
             foreach (string s in Files)

@@ -237,8 +237,12 @@ namespace VEIW32.Tests
             folder.Image("b.bmp", 20, 20, Color.Blue);
             folder.Model("c.obj");
             string[] files = Directory.GetFiles(folder.Path);
-            Viewer viewer = Start(files[0]);
+            // Started on a name in the current folder, as `VEIW32.exe a.png` is.
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder.Path;
+            Viewer viewer = Start(Path.GetFileName(files[0]));
             viewer.Press(Keys.Left);
+            Environment.CurrentDirectory = current;
             Assert.Equal(files[2], viewer.FPath);
             viewer.Press(Keys.Right);
             Assert.Equal(files[0], viewer.FPath);
