@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -45,6 +46,12 @@ namespace VEIW32
         internal SceneManager smgr;
         internal CameraSceneNode cam;
         private SceneNode cube;
+
+        /// <summary>
+        /// Scene changes asked for on the UI thread. The render loop runs them between frames, so
+        /// only its thread touches the scene, and none runs once its device is dropped.
+        /// </summary>
+        private ConcurrentQueue<Action> SceneChanges = new ConcurrentQueue<Action>();
 
         private bool userWantExit;
 
@@ -107,10 +114,9 @@ namespace VEIW32
         {
             if (PBox.Image.Size.Height > panel1.Size.Height)
             {
-                float nratio = PBox.Image.Size.Width / PBox.Image.Size.Height;
-                float nsize = panel1.Height / nratio;
-                // If the ratio is 0, nsize is infinite and Convert.ToInt32 throws
-                // OverflowException. The catch then maximizes the form and fills the panel.
+                float nratio = (float)PBox.Image.Size.Width / PBox.Image.Size.Height;
+                float nsize = panel1.Height * nratio;
+                // Should the width not convert, the catch maximizes the form and fills the panel.
                 try
                 {
                     PBox.Size = new Size(Convert.ToInt32(nsize), panel1.Height);
@@ -125,8 +131,8 @@ namespace VEIW32
             {
                 if(IgnoreSize)
                 {
-                    float zratio = PBox.Image.Size.Width / PBox.Image.Size.Height;
-                    float zsize = panel1.Height / zratio;
+                    float zratio = (float)PBox.Image.Size.Width / PBox.Image.Size.Height;
+                    float zsize = panel1.Height * zratio;
                     PBox.Size = new Size(Convert.ToInt32(zsize) * 2, panel1.Height * 2);
                 }
                 else
@@ -158,7 +164,7 @@ namespace VEIW32
             }
             if (MouseZoomDN)
             {
-                PBox.Size = new Size((PBox.Image.Size.Width / 2) + (MouseDownLocation.X * 2), (PBox.Image.Size.Height / 2) + (MouseDownLocation.X * 2));
+                PBox.Size = new Size((PBox.Image.Size.Width / 2) + (e.X * 2), (PBox.Image.Size.Height / 2) + (e.X * 2));
             }
         }
 
@@ -185,7 +191,7 @@ namespace VEIW32
         {
             if (MouseZoomDN & Is3D == true)
             {
-                cube.Rotation = new Vector3Df(MouseDownLocation.X, MouseDownLocation.Y, 0);
+                SceneChanges.Enqueue(() => cube.Rotation = new Vector3Df(MouseDownLocation.X, MouseDownLocation.Y, 0));
             }
         }
 
@@ -199,7 +205,7 @@ namespace VEIW32
             // such as the XML TreeView, has focus.
             this.KeyPreview = true;
             this.Text = "NO FILE! - " + this.VeiwName;
-            IsImage = false;
+            this.IsImage = false;
             this.Is3D = false;
             Open(Path);
         }
@@ -274,7 +280,10 @@ namespace VEIW32
                 {
                     this.panel1.Controls.Clear();
                     CloseDevice();
-
+                    this.Is3D = false;
+                    this.IsImage = false;
+                    if (!File.Exists(filename))
+                        return;
 
                     TreeView ds = new TreeView();
                     string contents = File.ReadAllText(filename);
@@ -285,7 +294,15 @@ namespace VEIW32
                     this.Text = this.FileTitleBar + " - " + this.VeiwName;
                     XmlDocument doc = new XmlDocument();
 
-                    doc.LoadXml(contents);
+                    try
+                    {
+                        doc.LoadXml(contents);
+                    }
+                    catch (XmlException akk)
+                    {
+                        MessageBox.Show("'" + this.FPath.ToUpper() + "' cannot be loaded.\n" + akk.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
 
                     XmlTreeViewBuilder build = new XmlTreeViewBuilder(doc, ds);
                     build.GetTreeView();
@@ -477,6 +494,7 @@ namespace VEIW32
             // A fresh worker is built on each start, with the same three handlers, and replaces
             // the one from InitializeComponent.
             backgroundRendering = new BackgroundWorker();
+            SceneChanges = new ConcurrentQueue<Action>();
             backgroundRendering.WorkerReportsProgress = true;
             backgroundRendering.WorkerSupportsCancellation = true;
             backgroundRendering.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundRendering_DoWork);
@@ -530,6 +548,7 @@ namespace VEIW32
                 catch (AccessViolationException akk)
                 {
                     MessageBox.Show("'" + this.FPath.ToUpper() + "' cannot be loaded, AccessViolationException.\n" + akk.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    device.Drop();
                     return;
                 }
             }
@@ -597,6 +616,9 @@ namespace VEIW32
 
             while (device.Run())
             {
+                Action change;
+                while (SceneChanges.TryDequeue(out change))
+                    change();
                 long now = device.Timer.Time;
                 // A null BackColor leaves the colour buffer uncleared. The constructor here passes
                 // opaque black, so the colour is always cleared.
@@ -905,28 +927,29 @@ namespace VEIW32
                     WireFrame = false;
                 else
                     WireFrame = true;
-                if (!IsImage)
+                if (!IsImage) SceneChanges.Enqueue(() =>
                 {
                     // Lighting is only switched when it is on, so an unlit model stays unlit after
-                    // wireframe is turned off.
-                    if(Lighting)
+                    // wireframe is turned off. The panorama and DDS panel stay unlit.
+                    if(Lighting & !Equirectangular)
                     cube.SetMaterialFlag(MaterialFlag.Lighting, !WireFrame);
                     cube.SetMaterialFlag(MaterialFlag.AntiAliasing, !WireFrame);
                     cube.SetMaterialFlag(MaterialFlag.GouraudShading, !WireFrame);
                     cube.SetMaterialFlag(MaterialFlag.TrilinearFilter, !WireFrame);
                     cube.SetMaterialFlag(MaterialFlag.Wireframe, WireFrame);
-                }
-                if (TextureEditing == false & IsImage == false)
+                });
+                // The panorama and DDS panel keep their picture as texture.
+                if (TextureEditing == false & IsImage == false & Equirectangular == false) SceneChanges.Enqueue(() =>
                 {
                     if (WireFrame)
                     {
-                        cube.SetMaterialTexture(0, drv.GetTexture("green.bmp"));
+                        cube.SetMaterialTexture(0, drv.GetTexture(Path.GetDirectoryName(Application.ExecutablePath) + "\\green.bmp"));
                     }
                     else
                     {
-                        cube.SetMaterialTexture(0, drv.GetTexture("white.bmp"));
+                        cube.SetMaterialTexture(0, drv.GetTexture(Path.GetDirectoryName(Application.ExecutablePath) + "\\WHITE.BMP"));
                     }
-                }
+                });
                 }
             else if (e.KeyCode == Keys.Z)
             {
@@ -981,7 +1004,7 @@ namespace VEIW32
                 if (Is3D == true)
                 {
                     this.Lighting = !this.Lighting;
-                    cube.SetMaterialFlag(MaterialFlag.Lighting,this.Lighting);
+                    SceneChanges.Enqueue(() => cube.SetMaterialFlag(MaterialFlag.Lighting,this.Lighting));
                 }
             }
             else if(e.KeyCode == Keys.I)
@@ -1013,7 +1036,7 @@ namespace VEIW32
             {
                 if (Is3D == true && Equirectangular == false)
                 {
-                    UpdateTextures();
+                    SceneChanges.Enqueue(UpdateTextures);
                 }
             }
             else if (e.KeyCode == Keys.V)
@@ -1085,13 +1108,17 @@ namespace VEIW32
         /// </summary>
         private void GoToFile(int Index)
         {
+            if (!File.Exists(this.FPath))
+                return;
             string[] Files = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(this.FPath)));
 
             List<string> OkayFiles = new List<string>();
             foreach (string s in Files)
             {
-                string upper = s.ToUpper();
-                if (upper.Contains(".PNG") || upper.Contains(".BMP") || upper.Contains(".JPG") || upper.Contains(".JPEG") || upper.Contains(".TIF") || upper.Contains(".TIFF") || upper.Contains(".DIB") || upper.Contains(".3DS") || upper.Contains(".SMF") || upper.Contains(".B3D") || upper.Contains(".CSM") || upper.Contains(".DAE") || upper.Contains(".DMF") || upper.Contains(".X") || upper.Contains(".MDL") || upper.Contains(".IRRMESH") || upper.Contains(".LWO") || upper.Contains(".OBJ") || upper.Contains(".MS3D") || upper.Contains(".MY3D") || upper.Contains(".OCT") || upper.Contains(".MESH") || upper.Contains(".LMTS") || upper.Contains(".BSP") || upper.Contains(".MD2") || upper.Contains(".MD3") || upper.Contains(".PLY") || upper.Contains(".STL") || upper.Contains(".BSP") || upper.Contains(".TGA") || upper.Contains(".TARGA") || upper.Contains(".DDS"))
+                // The extension alone is compared, so a folder's name or a longer extension
+                // such as .XLSX lets no other file in.
+                string upper = Path.GetExtension(s).ToUpper();
+                if (upper.Equals(".PNG") || upper.Equals(".BMP") || upper.Equals(".JPG") || upper.Equals(".JPEG") || upper.Equals(".TIF") || upper.Equals(".TIFF") || upper.Equals(".DIB") || upper.Equals(".3DS") || upper.Equals(".SMF") || upper.Equals(".B3D") || upper.Equals(".CSM") || upper.Equals(".DAE") || upper.Equals(".DMF") || upper.Equals(".X") || upper.Equals(".MDL") || upper.Equals(".IRRMESH") || upper.Equals(".LWO") || upper.Equals(".OBJ") || upper.Equals(".MS3D") || upper.Equals(".MY3D") || upper.Equals(".OCT") || upper.Equals(".MESH") || upper.Equals(".LMTS") || upper.Equals(".BSP") || upper.Equals(".MD2") || upper.Equals(".MD3") || upper.Equals(".PLY") || upper.Equals(".STL") || upper.Equals(".BSP") || upper.Equals(".TGA") || upper.Equals(".TARGA") || upper.Equals(".DDS") || upper.Equals(".XML"))
                 {
                     // Paths are kept as given, since they must name the file; the comparison with
                     // FileTitleBar below upper-cases them.
@@ -1152,6 +1179,13 @@ namespace VEIW32
         {
             this.DDSFile = false;
             this.Is3D = false;
+            // The previous picture and its bitmap are let go, which also unlocks its file.
+            if (PBox != null)
+            {
+                if (PBox.Image != null)
+                    PBox.Image.Dispose();
+                PBox.Dispose();
+            }
             PBox = new PictureBox();
             PBox.Anchor = AnchorStyles.None;
             PBox.MouseDown += new MouseEventHandler(this.PBox_MouseDown);
@@ -1193,6 +1227,12 @@ namespace VEIW32
                 {
                     PBox.Image = Image.FromFile(filename);
                 }
+            }
+            // A missing file leaves the view empty, as a missing model does.
+            if (PBox.Image == null)
+            {
+                this.IsImage = false;
+                return;
             }
 
             // An image that fits within the primary screen height minus 120 px sizes the window to

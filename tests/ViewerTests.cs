@@ -31,7 +31,11 @@ namespace VEIW32.Tests
         [Fact]
         public void StartWithoutAFileOrOnAMissingModelOpensNothing()
         {
-            Assert.Equal("NO FILE! - VEIW32, Alpha", Start("").Text);
+            Viewer none = Start("");
+            Assert.Equal("NO FILE! - VEIW32, Alpha", none.Text);
+            // With nothing open, the image and folder keys do nothing.
+            none.Press(Keys.D);
+            none.Press(Keys.Right);
             Viewer missing = Start(folder.File("none.obj"));
             Assert.Equal("NO FILE! - VEIW32, Alpha", missing.Text);
             Assert.Null(missing.smgr);
@@ -77,7 +81,7 @@ namespace VEIW32.Tests
         {
             int tall = Screen.PrimaryScreen.Bounds.Height;
             Viewer viewer = Start(folder.Image("tall.png", 40, tall, Color.Blue));
-            Assert.Equal(viewer.Panel.Size, viewer.PBox.Size);
+            Assert.Equal(new Size((int)Math.Round(viewer.Panel.Height * 40f / tall), viewer.Panel.Height), viewer.PBox.Size);
         }
 
         [Fact]
@@ -180,6 +184,10 @@ namespace VEIW32.Tests
             Assert.False(viewer.Lighting);
             viewer.Press(Keys.Y);
             Assert.True(viewer.Lighting);
+            // An XML file opened next has no model for Y to light.
+            Drop(viewer, "OnDragDrop", new DataObject(DataFormats.FileDrop, new[] { folder.Text("a.xml", "<root/>") }));
+            viewer.Press(Keys.Y);
+            Assert.True(viewer.Lighting);
         }
 
         [Fact]
@@ -235,7 +243,8 @@ namespace VEIW32.Tests
             folder.Image("a.png", 20, 20, Color.Red);
             folder.Image("b.bmp", 20, 20, Color.Blue);
             folder.Model("c.obj");
-            string[] files = Directory.GetFiles(folder.Path);
+            folder.Text("sheet.xlsx", "not viewable");
+            string[] files = Directory.GetFiles(folder.Path).Where(file => !file.EndsWith(".xlsx")).ToArray();
             // Started on a name in the current folder, as `VEIW32.exe a.png` is.
             string current = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder.Path;
@@ -248,6 +257,9 @@ namespace VEIW32.Tests
             viewer.Press(Keys.Right);
             Assert.Equal(files[1], viewer.FPath);
             Assert.Equal(Path.GetFileName(files[1]).ToUpper(), viewer.FileTitleBar);
+            viewer.Press(Keys.Right);
+            viewer.Press(Keys.Right);
+            Assert.Equal(files[0], viewer.FPath);
         }
 
         [Fact]
