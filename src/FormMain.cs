@@ -235,12 +235,11 @@ namespace VEIW32
 
         private void openToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            OpenFileDialog okay = new OpenFileDialog();
-            okay.Filter = "Images and 3D objects (*.3DS, *.SMF, *.B3D, *.CSM, *.DAE, *.XML, *.DMF, *.X, *.MDL, *.IRRMESH, *.LWO, *.OBJ, *.MS3D, *.MY3D, *.OCT, *.MESH, *.LMTS, *.BSP, *.MD2, *.MD3, *.PLY, *.STL, *.PNG, *.BMP, *.TIF, *.TIFF, *.DIB, *.JPG, *.JPEG, *.TGA, *.TARGA, *.DDS)|*.3DS; *.SMF; *.B3D; *.CSM; *.DAE; *.XML; *.DMF; *.X; *.MDL; *.IRRMESH; *.LWO; *.OBJ; *.MS3D; *.MY3D; *.OCT; *.MESH; *.LMTS; *.BSP; *.MD2; *.MD3; *.PLY; *.STL; *.PNG; *.BMP; *.TIF; *.TIFF; *.DIB; *.JPG; *.JPEG; *.TGA; *.TARGA; *.DDS";
-            DialogResult result = okay.ShowDialog();
-            if (result == DialogResult.OK)
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = "Images and 3D objects (*.3DS, *.SMF, *.B3D, *.CSM, *.DAE, *.XML, *.DMF, *.X, *.MDL, *.IRRMESH, *.LWO, *.OBJ, *.MS3D, *.MY3D, *.OCT, *.MESH, *.LMTS, *.BSP, *.MD2, *.MD3, *.PLY, *.STL, *.PNG, *.BMP, *.TIF, *.TIFF, *.DIB, *.JPG, *.JPEG, *.TGA, *.TARGA, *.DDS)|*.3DS; *.SMF; *.B3D; *.CSM; *.DAE; *.XML; *.DMF; *.X; *.MDL; *.IRRMESH; *.LWO; *.OBJ; *.MS3D; *.MY3D; *.OCT; *.MESH; *.LMTS; *.BSP; *.MD2; *.MD3; *.PLY; *.STL; *.PNG; *.BMP; *.TIF; *.TIFF; *.DIB; *.JPG; *.JPEG; *.TGA; *.TARGA; *.DDS";
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                Open(okay.FileName);
+                Open(dialog.FileName);
             }
         }
 
@@ -285,11 +284,11 @@ namespace VEIW32
                     if (!File.Exists(filename))
                         return;
 
-                    TreeView ds = new TreeView();
+                    TreeView tree = new TreeView();
                     string contents = File.ReadAllText(filename);
-                    this.panel1.Controls.Add(ds);
+                    this.panel1.Controls.Add(tree);
 
-                    ds.Dock = DockStyle.Fill;
+                    tree.Dock = DockStyle.Fill;
                     
                     this.Text = this.FileTitleBar + " - " + this.VeiwName;
                     XmlDocument doc = new XmlDocument();
@@ -298,13 +297,13 @@ namespace VEIW32
                     {
                         doc.LoadXml(contents);
                     }
-                    catch (XmlException akk)
+                    catch (XmlException ex)
                     {
-                        MessageBox.Show("'" + this.FPath.ToUpper() + "' cannot be loaded.\n" + akk.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show("'" + this.FPath.ToUpper() + "' cannot be loaded.\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
 
-                    XmlTreeViewBuilder build = new XmlTreeViewBuilder(doc, ds);
+                    XmlTreeViewBuilder build = new XmlTreeViewBuilder(doc, tree);
                     build.GetTreeView();
 
 
@@ -545,9 +544,9 @@ namespace VEIW32
                 {
                     this.cube = this.smgr.AddMeshSceneNode(smgr.GetMesh(_3DObject));
                 }
-                catch (AccessViolationException akk)
+                catch (AccessViolationException ex)
                 {
-                    MessageBox.Show("'" + this.FPath.ToUpper() + "' cannot be loaded, AccessViolationException.\n" + akk.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("'" + this.FPath.ToUpper() + "' cannot be loaded, AccessViolationException.\n" + ex.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     device.Drop();
                     return;
                 }
@@ -1195,7 +1194,7 @@ namespace VEIW32
 
             this.panel1.Controls.Add(PBox);
 
-            Rectangle main = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            Rectangle screen = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
 
 
             if (File.Exists(filename))
@@ -1238,7 +1237,7 @@ namespace VEIW32
             // An image that fits within the primary screen height minus 120 px sizes the window to
             // the image at 1:1. On a 1080 px screen that means images under 960 px high. Taller
             // images are fitted to the panel instead.
-            if (PBox.Image.Height < main.Height - 120)
+            if (PBox.Image.Height < screen.Height - 120)
             {
                 this.ClientSize = PBox.Image.Size;
                 PBox.Location = new Point(0);

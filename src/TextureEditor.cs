@@ -47,11 +47,11 @@ namespace VEIW32
             if (listLayers.SelectedIndex < 0)
                 return;
             int index = MainForm.Textures.Keys.ElementAt(listLayers.SelectedIndex);
-            OpenFileDialog okay = new OpenFileDialog();
-            okay.Filter = "Images (*.PNG, *.BMP, *.TIF, *.TIFF, *.JPG, *.JPEG, *.TGA, *.DDS)|*.PNG; *.BMP; *.TIF; *.TIFF; *.JPG; *.JPEG; *.TGA; *.DDS";
-            if (okay.ShowDialog() == DialogResult.OK)
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = "Images (*.PNG, *.BMP, *.TIF, *.TIFF, *.JPG, *.JPEG, *.TGA, *.DDS)|*.PNG; *.BMP; *.TIF; *.TIFF; *.JPG; *.JPEG; *.TGA; *.DDS";
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                AddLayer(index, okay.FileName);
+                AddLayer(index, dialog.FileName);
             }
         }
 
