@@ -32,13 +32,13 @@ namespace VEIW32
         {
             public Color? BackColor = new Color(212, 208, 200);
 
-            public DeviceSettings(IntPtr hh, DriverType dt, byte aa, Color? bc, bool vs)
+            public DeviceSettings(IntPtr windowID, DriverType driverType, byte antiAliasing, Color? backColor, bool vSync)
             {
-                this.WindowID = hh;
-                this.DriverType = dt;
+                this.WindowID = windowID;
+                this.DriverType = driverType;
                 this.AntiAliasing = 16;
-                this.BackColor = bc;
-                this.VSync = vs;
+                this.BackColor = backColor;
+                this.VSync = vSync;
             }
         }
 
@@ -57,7 +57,7 @@ namespace VEIW32
 
         internal IntPtr phWND = IntPtr.Zero;
 
-        internal string _3DObject = "test.x";
+        internal string ModelPath = "test.x";
 
         internal bool RotateRight;
         internal bool RotateLeft;
@@ -267,9 +267,8 @@ namespace VEIW32
                 {
                     IsImage = false;
                     Is3D = true;
-                    this._3DObject = filename;
-                    if (Is3D)
-                        initializeIrrlichtDevice();
+                    this.ModelPath = filename;
+                    initializeIrrlichtDevice();
                 }
             }
             else
@@ -489,7 +488,7 @@ namespace VEIW32
             }
             this.WindowState = FormWindowState.Maximized;
             this.panel1.Invalidate();
-            var ds = new DeviceSettings(this.phWND, DriverType.Direct3D9, 0, new Color(0xFF000000), false);
+            var settings = new DeviceSettings(this.phWND, DriverType.Direct3D9, 0, new Color(0xFF000000), false);
             // A fresh worker is built on each start, with the same three handlers, and replaces
             // the one from InitializeComponent.
             backgroundRendering = new BackgroundWorker();
@@ -499,10 +498,7 @@ namespace VEIW32
             backgroundRendering.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundRendering_DoWork);
             backgroundRendering.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.backgroundRendering_ProgressChanged);
             backgroundRendering.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundRendering_RunWorkerCompleted);
-            if (this.backgroundRendering != null)
-                this.backgroundRendering.RunWorkerAsync(ds);
-            else
-                this.backgroundRendering.RunWorkerAsync(ds);
+            this.backgroundRendering.RunWorkerAsync(settings);
         }
 
         /// <summary>
@@ -513,9 +509,9 @@ namespace VEIW32
         private void backgroundRendering_DoWork(object sender, DoWorkEventArgs e)
         {
             var worker = sender as BackgroundWorker;
-            var ds = e.Argument as DeviceSettings;
+            var settings = e.Argument as DeviceSettings;
 
-            var device = IrrlichtDevice.CreateDevice(ds);
+            var device = IrrlichtDevice.CreateDevice(settings);
             if (device == null)
                 throw new Exception("Failed to create Irrlicht device.");
 
@@ -542,7 +538,7 @@ namespace VEIW32
             {
                 try
                 {
-                    this.cube = this.smgr.AddMeshSceneNode(smgr.GetMesh(_3DObject));
+                    this.cube = this.smgr.AddMeshSceneNode(smgr.GetMesh(ModelPath));
                 }
                 catch (AccessViolationException ex)
                 {
@@ -603,10 +599,10 @@ namespace VEIW32
 
             int lastFPS = -1;
             // Target rate for the yield check below.
-            int FPS = 50;
+            int targetFPS = 50;
             // Frame budget in milliseconds: 1000 / 50 = 20. A frame that finishes sooner yields
             // the rest of its time slice.
-            int Fps = 1000 / FPS;
+            int frameBudget = 1000 / targetFPS;
 
             if (Equirectangular)
             {
@@ -621,10 +617,10 @@ namespace VEIW32
                 long now = device.Timer.Time;
                 // A null BackColor leaves the colour buffer uncleared. The constructor here passes
                 // opaque black, so the colour is always cleared.
-                if (!ds.BackColor.HasValue)
+                if (!settings.BackColor.HasValue)
                     drv.BeginScene(ClearBufferFlag.Depth | ClearBufferFlag.Stencil);
                 else
-                    drv.BeginScene(ClearBufferFlag.Color | ClearBufferFlag.Depth | ClearBufferFlag.Stencil, ds.BackColor.Value);
+                    drv.BeginScene(ClearBufferFlag.Color | ClearBufferFlag.Depth | ClearBufferFlag.Stencil, settings.BackColor.Value);
                 smgr.DrawAll();
                 device.GUIEnvironment.DrawAll();
                 drv.EndScene();
@@ -635,7 +631,7 @@ namespace VEIW32
 
                 long elapsed = (then - now);
 
-                if (elapsed < Fps)
+                if (elapsed < frameBudget)
                     device.Yield();
 
                 int fps = drv.FPS;
@@ -773,7 +769,6 @@ namespace VEIW32
         {
 
             int fps = e.ProgressPercentage;
-            var driverName = e.UserState;
 
             this.Text = this.FileTitleBar + " [" + fps + " FPS] - " + this.VeiwName;
         }
