@@ -1096,69 +1096,57 @@ namespace VEIW32
         }
 
         /// <summary>
-        /// Index is +1 or -1 and wraps at both ends: Right on the last file opens the first, Left
+        /// Step is +1 or -1 and wraps at both ends: Right on the last file opens the first, Left
         /// on the first opens the last. If the current file is not found, nothing opens. The order
         /// is whatever Directory.GetFiles returns.
         /// </summary>
-        private void GoToFile(int Index)
+        private void GoToFile(int Step)
         {
             if (!File.Exists(this.FPath))
                 return;
             string[] Files = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(this.FPath)));
 
-            List<string> OkayFiles = new List<string>();
+            List<string> Viewable = new List<string>();
             foreach (string s in Files)
             {
                 // The extension alone is compared, so a folder's name or a longer extension
                 // such as .XLSX lets no other file in.
                 string upper = Path.GetExtension(s).ToUpper();
-                if (upper.Equals(".PNG") || upper.Equals(".BMP") || upper.Equals(".JPG") || upper.Equals(".JPEG") || upper.Equals(".TIF") || upper.Equals(".TIFF") || upper.Equals(".DIB") || upper.Equals(".3DS") || upper.Equals(".SMF") || upper.Equals(".B3D") || upper.Equals(".CSM") || upper.Equals(".DAE") || upper.Equals(".DMF") || upper.Equals(".X") || upper.Equals(".MDL") || upper.Equals(".IRRMESH") || upper.Equals(".LWO") || upper.Equals(".OBJ") || upper.Equals(".MS3D") || upper.Equals(".MY3D") || upper.Equals(".OCT") || upper.Equals(".MESH") || upper.Equals(".LMTS") || upper.Equals(".BSP") || upper.Equals(".MD2") || upper.Equals(".MD3") || upper.Equals(".PLY") || upper.Equals(".STL") || upper.Equals(".BSP") || upper.Equals(".TGA") || upper.Equals(".TARGA") || upper.Equals(".DDS") || upper.Equals(".XML"))
+                if (upper.Equals(".PNG") || upper.Equals(".BMP") || upper.Equals(".JPG") || upper.Equals(".JPEG") || upper.Equals(".TIF") || upper.Equals(".TIFF") || upper.Equals(".DIB") || upper.Equals(".3DS") || upper.Equals(".SMF") || upper.Equals(".B3D") || upper.Equals(".CSM") || upper.Equals(".DAE") || upper.Equals(".DMF") || upper.Equals(".X") || upper.Equals(".MDL") || upper.Equals(".IRRMESH") || upper.Equals(".LWO") || upper.Equals(".OBJ") || upper.Equals(".MS3D") || upper.Equals(".MY3D") || upper.Equals(".OCT") || upper.Equals(".MESH") || upper.Equals(".LMTS") || upper.Equals(".BSP") || upper.Equals(".MD2") || upper.Equals(".MD3") || upper.Equals(".PLY") || upper.Equals(".STL") || upper.Equals(".TGA") || upper.Equals(".TARGA") || upper.Equals(".DDS") || upper.Equals(".XML"))
                 {
                     // Paths are kept as given, since they must name the file; the comparison with
                     // FileTitleBar below upper-cases them.
-                    OkayFiles.Add(s);
+                    Viewable.Add(s);
                 }
             }
-            string[] Files0 = OkayFiles.ToArray();
-            for (int i = 0; i < Files0.Length; i++)
+            for (int i = 0; i < Viewable.Count; i++)
             {
-                if (Path.GetFileName(Files0[i].ToUpper()) == this.FileTitleBar)
+                if (Path.GetFileName(Viewable[i].ToUpper()) == this.FileTitleBar)
                 {
-                    if (Index < 0)
+                    if (Step < 0)
                     {
-                        if (i + -1 >= 0)
+                        if (i + Step >= 0)
                         {
-                            this.Open(Files0[i + Index]);
+                            this.Open(Viewable[i + Step]);
                             return;
                         }
                         else
                         {
-                            if (Index < 0)
-                            {
-                                this.Open(Files0[Files0.Length - 1]);
-                                return;
-                            }
-                            else
-                            {
-                                this.Open(Files0[0]);
-                                return;
-                            }
+                            this.Open(Viewable[Viewable.Count - 1]);
+                            return;
                         }
                     }
-                    if (Index > 0)
+                    if (Step > 0)
                     {
-                        if (i + Index < Files0.Length)
+                        if (i + Step < Viewable.Count)
                         {
-                            this.Open(Files0[i + Index]);
+                            this.Open(Viewable[i + Step]);
                             return;
                         }
                         else
                         {
-                            if (i + Index >= Files0.Length)
-                            {
-                                this.Open(Files0[0]);
-                                return;
-                            }
+                            this.Open(Viewable[0]);
+                            return;
                         }
                     }
                 }
