@@ -65,10 +65,10 @@ namespace VEIW32
         internal bool RotateDown;
         internal bool ResetRotation;
 
-        internal bool CamBack;
-        internal bool CamForward;
-        internal bool CamUp;
-        internal bool CamDown;
+        internal bool CamNearer;
+        internal bool CamFarther;
+        internal bool ModelUp;
+        internal bool ModelDown;
 
         internal bool Equirectangular;
 
@@ -651,19 +651,19 @@ namespace VEIW32
 
                 // In DDS mode the camera keys stretch the panel: E and Q change Z scale, R and F
                 // change Y scale, 0.04 per frame. The rotate keys move it 0.1 per frame.
-                if (DDSFile & CamForward == true)
+                if (DDSFile & CamFarther == true)
                 {
                     cube.Scale = new Vector3Df(cube.Scale.X, cube.Scale.Y, cube.Scale.Z + .04f);
                 }
-                if (DDSFile & CamBack == true)
+                if (DDSFile & CamNearer == true)
                 {
                     cube.Scale = new Vector3Df(cube.Scale.X, cube.Scale.Y, cube.Scale.Z - .04f);
                 }
-                if (DDSFile & CamUp == true)
+                if (DDSFile & ModelUp == true)
                 {
                     cube.Scale = new Vector3Df(cube.Scale.X, cube.Scale.Y + .04f, cube.Scale.Z);
                 }
-                if (DDSFile & CamDown == true)
+                if (DDSFile & ModelDown == true)
                 {
                     cube.Scale = new Vector3Df(cube.Scale.X, cube.Scale.Y - .04f, cube.Scale.Z);
                 }
@@ -732,20 +732,20 @@ namespace VEIW32
                     }
                     // Q raises camera Z, which moves it from -100 toward the model at the origin.
                     // E moves it away, 1 unit per frame.
-                    if (CamBack == true & !Equirectangular)
+                    if (CamNearer == true & !Equirectangular)
                     {
                         cam.Position = new Vector3Df(cam.Position.X, cam.Position.Y, cam.Position.Z + 1);
                     }
-                    if (CamForward == true & !Equirectangular)
+                    if (CamFarther == true & !Equirectangular)
                     {
                         cam.Position = new Vector3Df(cam.Position.X, cam.Position.Y, cam.Position.Z - 1);
                     }
                     // R and F move the model, not the camera, 0.1 per frame.
-                    if (CamUp == true & !Equirectangular)
+                    if (ModelUp == true & !Equirectangular)
                     {
                         cube.Position = new Vector3Df(cube.Position.X, cube.Position.Y + .1f, cube.Position.Z);
                     }
-                    if (CamDown == true & !Equirectangular)
+                    if (ModelDown == true & !Equirectangular)
                     {
                         cube.Position = new Vector3Df(cube.Position.X, cube.Position.Y - .1f, cube.Position.Z);
                     }
@@ -832,7 +832,7 @@ namespace VEIW32
                     // Q and E grow or shrink the picture by 32 px on each side per key event.
                     this.PBox.Size = this.PBox.Size + new Size(32, 32);
                 }
-                CamBack = true;
+                CamNearer = true;
             }
             if (e.KeyCode == Keys.E)
             {
@@ -840,15 +840,15 @@ namespace VEIW32
                 {
                     this.PBox.Size = this.PBox.Size + new Size(-32, -32);
                 }
-                CamForward = true;
+                CamFarther = true;
             }
             if (e.KeyCode == Keys.R)
             {
-                CamUp = true;
+                ModelUp = true;
             }
             else if (e.KeyCode == Keys.F)
             {
-                CamDown = true;
+                ModelDown = true;
             }
             else if (e.KeyCode == Keys.Space)
             {
@@ -897,19 +897,19 @@ namespace VEIW32
             }
             if (e.KeyCode == Keys.Q)
             {
-                CamBack = false;
+                CamNearer = false;
             }
             if (e.KeyCode == Keys.E)
             {
-                CamForward = false;
+                CamFarther = false;
             }
             if (e.KeyCode == Keys.R)
             {
-                CamUp = false;
+                ModelUp = false;
             }
             else if (e.KeyCode == Keys.F)
             {
-                CamDown = false;
+                ModelDown = false;
             }
             else if (e.KeyCode == Keys.Space)
             {
